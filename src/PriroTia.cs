@@ -93,7 +93,7 @@ namespace PriroTia
 
         private const double MANUAL_RECONNECT_COOLDOWN_SECONDS = 5.0;
 
-        private readonly Harmony harmony = new Harmony(MOD_GUID);
+        private readonly HarmonyLib.Harmony harmony = new HarmonyLib.Harmony(MOD_GUID);
         /// <summary>
         /// MinValue lets the first F9 press through at once.
         /// </summary>

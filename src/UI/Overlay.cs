@@ -105,15 +105,12 @@ namespace PriroTia.UI
 			return !m_hidden;
 		}
 
-		public static void Show(string text, bool force = false)
+		public static void Show(string text, bool bannerOnly = false)
 		{
 			if (string.IsNullOrWhiteSpace(text))
 				return;
-			if (!force && (!PriroTiaPlugin.Settings.ShowMessages || m_hidden))
+			if (!bannerOnly && (!PriroTiaPlugin.Settings.ShowMessages || m_hidden))
 				return;
-
-			if (force)
-				m_hidden = false;
 
 			while (m_pending.Count >= MESSAGE_SLOTS)
 				m_pending.TryDequeue(out _);

@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Threading;
+using PriroTia;
+using StandInGame;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PriroTia.Tests
+{
+    /// <summary>One game run: the previous one quits, a new scene is built and the plug-in is loaded into it.</summary>
+    public static class Session
+    {
+        public static readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "priro-tests-" + Environment.ProcessId);
+
+        public static PriroTiaMod Start(Action beforeLoad = null)
+        {
+            Engine.Quit();
+            // Each run loads the plug-in again, as a restarted game would, so its patches start fresh.
+            new HarmonyLib.Harmony("tests").UnpatchAll(PriroTiaMod.MOD_GUID);
+            BepInEx.Paths.ConfigPath = ConfigDir;
+            Scene.Build();
+            beforeLoad?.Invoke();
+            Scene.LoadMod();
+            Frames(1);
+            return PriroTiaMod.Instance;
+        }
+
+        public static void Frames(int count, float seconds = 1f / 60f)
+        {
+            for (int i = 0; i < count; i++) Engine.Step(seconds);
+        }
+
+        /// <summary>Steps frames in real time until the condition holds (at most a few seconds).</summary>
+        public static bool Until(Func<bool> condition, float seconds = 5f)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > deadline) return false;
+                Thread.Sleep(10);
+                Frames(1);
+            }
+            return true;
+        }
+
+        public static string Messages(PriroTiaMod mod) =>
+            string.Join("|", Array.ConvertAll(UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Text>(), t => t.enabled ? t.text : ""));
+    }
+
+    /// <summary>The test playing the client app: listens on the mod's port, sends requests, reads responses.</summary>
+    public sealed class ClientApp : IDisposable
+    {
+        private readonly TcpListener m_listener = new TcpListener(IPAddress.Loopback, 58430);
+        private readonly BlockingCollection<JsonNode> m_responses = new BlockingCollection<JsonNode>();
+        private TcpClient m_game;
+        private StreamWriter m_writer;
+        private uint m_nextId = 1;
+
+        public ClientApp()
+        {
+            m_listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    m_game = m_listener.AcceptTcpClient();
+                    m_writer = new StreamWriter(m_game.GetStream(), new UTF8Encoding(false)) { AutoFlush = true };
+                    var reader = new StreamReader(m_game.GetStream());
+                    string line;
+                    while ((line = reader.ReadLine()) != null) m_responses.Add(JsonNode.Parse(line));
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+        }
+
+        public bool GameConnected => m_writer != null;
+
+        public uint Send(string code, string viewer = "alice")
+        {
+            Assert.True(Session.Until(() => GameConnected), "the mod never connected");
+            var id = m_nextId++;
+            m_writer.WriteLine(new JsonObject { ["id"] = id, ["code"] = code, ["viewer"] = viewer }.ToJsonString());
+            return id;
+        }
+
+        /// <summary>Steps frames until the next response comes back; returns its status.</summary>
+        public string Next(uint id)
+        {
+            JsonNode response = null;
+            Assert.True(Session.Until(() => m_responses.TryTake(out response)), "no response came back");
+            Assert.Equal(id, response["id"].GetValue<uint>());
+            return response["status"].GetValue<string>();
+        }
+
+        public string Request(string code, string viewer = "alice") => Next(Send(code, viewer));
+
+        public void Dispose()
+        {
+            m_listener.Stop();
+            m_game?.Close();
+        }
+    }
+}
