@@ -20,6 +20,7 @@ namespace PriroTia
         private const int PORT = 58430;
         private const int RETRY_MILLISECONDS = 2000;
         private const int CONNECT_TIMEOUT_MILLISECONDS = 1000;
+        private const int RECONNECT_DELAY_MILLISECONDS = 250;
 
         private readonly PriroTiaMod m_mod;
         private readonly object m_lock = new object();
@@ -29,6 +30,7 @@ namespace PriroTia
         private volatile TcpClient m_tcp;
         private StreamWriter m_writer;
         private volatile bool m_running = true;
+        private volatile bool m_reconnecting;
 
         public NetworkClient(PriroTiaMod mod)
         {
@@ -56,9 +58,9 @@ namespace PriroTia
             if (!Connected)
                 return TryConnect();
 
+            m_reconnecting = true;
             lock (m_lock)
                 Drop();
-            m_wake.Set();
             return true;
         }
 
@@ -97,6 +99,8 @@ namespace PriroTia
         public void Dispose()
         {
             Stop();
+            // A connection attempt under way ends within its timeout; none outlives the client.
+            m_thread.Join(CONNECT_TIMEOUT_MILLISECONDS * 2);
             m_wake.Dispose();
         }
 
@@ -121,6 +125,17 @@ namespace PriroTia
                     if (m_tcp == tcp)
                         Drop();
                 }
+
+                // A manual reconnect gives the client app a moment to listen again; a lost link waits
+                // the usual time, while the overlay shows it as lost.
+                if (m_reconnecting)
+                {
+                    m_reconnecting = false;
+                    Thread.Sleep(RECONNECT_DELAY_MILLISECONDS);
+                    continue;
+                }
+                m_wake.Reset();
+                try { m_wake.WaitOne(RETRY_MILLISECONDS); } catch (ObjectDisposedException) { return; }
             }
         }
 

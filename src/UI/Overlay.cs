@@ -109,7 +109,7 @@ namespace PriroTia.UI
 		{
 			if (string.IsNullOrWhiteSpace(text))
 				return;
-			if (!bannerOnly && (!PriroTiaPlugin.Settings.ShowMessages || m_hidden))
+			if (m_hidden || (!bannerOnly && !PriroTiaPlugin.Settings.ShowMessages))
 				return;
 
 			while (m_pending.Count >= MESSAGE_SLOTS)

@@ -25,8 +25,7 @@ namespace PriroTia.Tests
         [Fact]
         public void RequestOverTheProtocolGetsItsEffectsAnswer()
         {
-            using var app = new ClientApp();
-            Session.Start();
+            using var app = Session.StartWithClientApp();
 
             Assert.Equal("Success", app.Request("speed_up"));
             Assert.Equal(10f, UnityEngine.Object.FindObjectOfType<PhysicalCharacterController>().m_movementSpeed);

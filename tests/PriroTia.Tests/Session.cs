@@ -20,12 +20,29 @@ namespace PriroTia.Tests
     {
         public static readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "priro-tests-" + Environment.ProcessId);
 
+        public static readonly string ConfigFile = Path.Combine(ConfigDir, PriroTiaMod.MOD_GUID + ".cfg");
+
+        /// <summary>What the game printed since the run started.</summary>
+        public static readonly StringWriter Log = new StringWriter();
+
+        /// <summary>Starts the client app first, once the previous game is gone, then the game.</summary>
+        public static ClientApp StartWithClientApp(Action beforeLoad = null)
+        {
+            Engine.Quit();
+            var app = new ClientApp();
+            Start(beforeLoad);
+            return app;
+        }
+
         public static PriroTiaMod Start(Action beforeLoad = null)
         {
             Engine.Quit();
             // Each run loads the plug-in again, as a restarted game would, so its patches start fresh.
             new HarmonyLib.Harmony("tests").UnpatchAll(PriroTiaMod.MOD_GUID);
             BepInEx.Paths.ConfigPath = ConfigDir;
+            if (File.Exists(ConfigFile)) File.Delete(ConfigFile);
+            Log.GetStringBuilder().Clear();
+            Console.SetOut(Log);
             Scene.Build();
             beforeLoad?.Invoke();
             Scene.LoadMod();
@@ -51,8 +68,12 @@ namespace PriroTia.Tests
             return true;
         }
 
-        public static string Messages(PriroTiaMod mod) =>
+        /// <summary>The overlay's text on screen, joined.</summary>
+        public static string Shown() =>
             string.Join("|", Array.ConvertAll(UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Text>(), t => t.enabled ? t.text : ""));
+
+        public static UnityEngine.UI.Text Text(string name) =>
+            Array.Find(UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Text>(), t => t.name == name);
     }
 
     /// <summary>The test playing the client app: listens on the mod's port, sends requests, reads responses.</summary>
@@ -71,17 +92,23 @@ namespace PriroTia.Tests
             {
                 try
                 {
-                    m_game = m_listener.AcceptTcpClient();
-                    m_writer = new StreamWriter(m_game.GetStream(), new UTF8Encoding(false)) { AutoFlush = true };
-                    var reader = new StreamReader(m_game.GetStream());
-                    string line;
-                    while ((line = reader.ReadLine()) != null) m_responses.Add(JsonNode.Parse(line));
+                    while (true)
+                    {
+                        m_game = m_listener.AcceptTcpClient();
+                        m_writer = new StreamWriter(m_game.GetStream(), new UTF8Encoding(false)) { AutoFlush = true };
+                        Connections++;
+                        var reader = new StreamReader(m_game.GetStream());
+                        string line;
+                        while ((line = reader.ReadLine()) != null) m_responses.Add(JsonNode.Parse(line));
+                        m_writer = null;
+                    }
                 }
                 catch (Exception) { }
             }) { IsBackground = true }.Start();
         }
 
         public bool GameConnected => m_writer != null;
+        public int Connections { get; private set; }
 
         public uint Send(string code, string viewer = "alice")
         {
