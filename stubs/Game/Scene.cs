@@ -15,9 +15,13 @@ namespace StandInGame
     {
         public const int COOP_PORT = 7777;
 
+        // The player's settings belong to the game, not to one spawn of the rig.
+        private static GameSettings s_settings;
+
         /// <summary>The plain level: wash targets and the HUD, then the player.</summary>
         public static void Build()
         {
+            s_settings = new GameSettings();
             var manager = new GameObject("WashManager").AddComponent<WashManager>();
             manager.m_washTargets = new[] { ("Van", 0.8f), ("Bench", 0.5f), ("Fence", 1f), ("Slide", 0.3f) }
                 .Select(t =>
@@ -55,7 +59,7 @@ namespace StandInGame
 
             player.CharacterController = go.AddComponent<PhysicalCharacterController>();
             var input = go.AddComponent<PlayerInput>();
-            input.Settings = new GameSettings();
+            input.Settings = s_settings;
             player.Input = input;
 
             player.WashEquipment = go.AddComponent<WashEquipment>();

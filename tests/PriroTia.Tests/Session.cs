@@ -83,6 +83,7 @@ namespace PriroTia.Tests
         private readonly BlockingCollection<JsonNode> m_responses = new BlockingCollection<JsonNode>();
         private TcpClient m_game;
         private StreamWriter m_writer;
+        private readonly System.Collections.Generic.HashSet<uint> m_finished = new System.Collections.Generic.HashSet<uint>();
         private uint m_nextId = 1;
 
         public ClientApp()
@@ -118,13 +119,39 @@ namespace PriroTia.Tests
             return id;
         }
 
-        /// <summary>Steps frames until the next response comes back; returns its status.</summary>
-        public string Next(uint id)
+        /// <summary>Steps frames until the next response comes back.</summary>
+        public (uint id, string status) Next()
         {
             JsonNode response = null;
             Assert.True(Session.Until(() => m_responses.TryTake(out response)), "no response came back");
-            Assert.Equal(id, response["id"].GetValue<uint>());
-            return response["status"].GetValue<string>();
+            return (response["id"].GetValue<uint>(), response["status"].GetValue<string>());
+        }
+
+        public string Next(uint id)
+        {
+            var (answered, status) = Next();
+            Assert.Equal(id, answered);
+            return status;
+        }
+
+        /// <summary>Steps game time (half-second frames) until the timed effect answers Finished.</summary>
+        public void Finish(uint id)
+        {
+            Assert.True(Session.Until(() =>
+            {
+                Session.Frames(1, 0.5f);
+                while (m_responses.TryTake(out var response))
+                    if (response["status"].GetValue<string>() == "Finished") m_finished.Add(response["id"].GetValue<uint>());
+                return m_finished.Contains(id);
+            }, 10f), $"request {id} never finished");
+        }
+
+        /// <summary>Sends a request that must succeed; returns its id.</summary>
+        public uint Run(string code)
+        {
+            var id = Send(code);
+            Assert.Equal("Success", Next(id));
+            return id;
         }
 
         public string Request(string code, string viewer = "alice") => Next(Send(code, viewer));
