@@ -112,6 +112,7 @@ namespace StandInGame
                     if (values.Length > 0) output.WriteLine($"    {component.GetType().Name}: {values}");
                 }
             }
+            output.WriteLine("-- end");
         }
 
         private static string Path(Transform t) => t.parent == null ? t.gameObject.name : Path(t.parent) + "/" + t.gameObject.name;

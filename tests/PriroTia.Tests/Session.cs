@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading;
@@ -37,7 +38,9 @@ namespace PriroTia.Tests
         public static PriroTiaMod Start(Action beforeLoad = null)
         {
             Engine.Quit();
-            // Each run loads the plug-in again, as a restarted game would, so its patches start fresh.
+            // Each run loads the plug-in again, as a restarted game would, so its patches and its
+            // overlay's queued messages start fresh.
+            ((ConcurrentQueue<string>)typeof(UI.Overlay).GetField("m_pending", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             new HarmonyLib.Harmony("tests").UnpatchAll(PriroTiaMod.MOD_GUID);
             BepInEx.Paths.ConfigPath = ConfigDir;
             if (File.Exists(ConfigFile)) File.Delete(ConfigFile);

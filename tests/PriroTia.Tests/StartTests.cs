@@ -109,8 +109,7 @@ namespace PriroTia.Tests
             using var app = Session.StartWithClientApp();
 
             Assert.Equal("Success", app.Request("switch_gun", "carol"));
-            Session.Frames(1);
-            Assert.Contains("carol used Switch Gun", Session.Shown());
+            Assert.True(Session.Until(() => Session.Shown().Contains("carol used Switch Gun")));
             Assert.Equal("Failure", app.Request("no_such_effect"));
         }
 
@@ -118,6 +117,7 @@ namespace PriroTia.Tests
         public void OverlayFadesBehindTheItemCleanedNoticeAndComesBack()
         {
             using var app = Session.StartWithClientApp();
+            Assert.True(Session.Until(() => Object.FindObjectOfType<CanvasGroup>() != null));
             var group = Object.FindObjectOfType<CanvasGroup>();
             var canvas = Object.FindObjectOfType<Canvas>();
 
