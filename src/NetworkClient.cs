@@ -134,6 +134,8 @@ namespace PriroTia
                     Thread.Sleep(RECONNECT_DELAY_MILLISECONDS);
                     continue;
                 }
+                if (!m_running)
+                    return;
                 m_wake.Reset();
                 try { m_wake.WaitOne(RETRY_MILLISECONDS); } catch (ObjectDisposedException) { return; }
             }
