@@ -66,7 +66,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; private set; }
-        public GameObject gameObject => this;
         public bool activeSelf => m_active;
         public bool activeInHierarchy => m_active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => m_active = value;
@@ -221,11 +220,9 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector4 border { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude,
-            SpriteMeshType meshType, Vector4 border) => new Sprite { texture = texture, rect = rect, border = border };
+            SpriteMeshType meshType, Vector4 border) => new Sprite { texture = texture };
     }
 
     public static class Input
