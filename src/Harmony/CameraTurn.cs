@@ -146,7 +146,16 @@ namespace PriroTia.Harmony
             // Once a request is out, the remaining angle is paid from the
             // measured motion.
             if (s_requested != 0f)
-                s_remaining -= Mathf.DeltaAngle(s_lastYaw, yaw);
+            {
+                float moved = Mathf.DeltaAngle(s_lastYaw, yaw);
+
+                // A half turn measures as -180 or +180 alike; it counts in
+                // the direction that was requested.
+                if (Mathf.Abs(moved) >= 180f - DONE_DEGREES && moved * s_requested < 0f)
+                    moved = -moved;
+
+                s_remaining -= moved;
+            }
 
             s_lastYaw = yaw;
 

@@ -202,10 +202,13 @@ namespace PriroTia.Tests
         {
             using var app = Session.StartWithClientApp();
             var camera = Find<PlayerCharacter>().PlayerCamera;
+            var look = Find<PlayerCameraController>();
 
             app.Run("spin_around");
-            Session.Frames(5);
+            Session.Frames(20);
             Assert.Equal(-1f, camera.transform.forward.z, 3);
+            Assert.Equal(180f, look.HorizontalLookRotation);
+            Assert.DoesNotContain("gave up", Session.Log.ToString());
         }
 
         [Fact]
