@@ -107,7 +107,7 @@ namespace PriroTia
         [HideFromIl2Cpp]
         public Delegates.Effects.EffectLoader EffectLoader { get; private set; }
         [HideFromIl2Cpp]
-        public bool ClientConnected { get { return Client.Connected; } }
+        public bool ClientConnected { get { return Client?.Connected == true; } }
         [HideFromIl2Cpp]
         public NetworkClient Client { get; private set; }
         [HideFromIl2Cpp]

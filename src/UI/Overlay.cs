@@ -140,12 +140,12 @@ namespace PriroTia.UI
 			}
 			if (m_rounded != null)
 			{
-				try { UnityEngine.Object.Destroy(m_rounded); } catch {}
+				try { UnityEngine.Object.Destroy(m_rounded.texture); UnityEngine.Object.Destroy(m_rounded); } catch {}
 				m_rounded = null;
 			}
 			if (m_cardSprite != null)
 			{
-				try { UnityEngine.Object.Destroy(m_cardSprite); } catch {}
+				try { UnityEngine.Object.Destroy(m_cardSprite.texture); UnityEngine.Object.Destroy(m_cardSprite); } catch {}
 				m_cardSprite = null;
 			}
 		}

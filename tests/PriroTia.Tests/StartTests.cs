@@ -77,7 +77,7 @@ namespace PriroTia.Tests
             Assert.True(Session.Until(() => mod.ClientConnected));
 
             Engine.Press(KeyCode.F9);
-            Session.Frames(1);
+            Session.Frames(2);
             Assert.Contains("Reconnecting to PriroTia...", Session.Shown());
             Assert.True(Session.Until(() => app.Connections == 2 && mod.ClientConnected));
             Assert.Equal("Success", app.Request("rotate_nozzle"));
