@@ -36,7 +36,7 @@ namespace PriroTia
         private const byte VERSION = 2;
         private const string REQUEST_MSG = "EvveTix.PriroTia.Request";
         private const string REPLY_MSG = "EvveTix.PriroTia.Reply";
-        private const string MOD_VERSION = "1.0.0.0";
+        private const string MOD_VERSION = PriroTiaMod.MOD_VERSION;
 
         // kind
         public const byte KIND_CLEAN_RANDOM_OBJECT = 1;

@@ -22,7 +22,7 @@ using BepInEx.Configuration;
 
 namespace PriroTia
 {
-    [BepInPlugin("EvveTix.PriroTia", "PriroTia for PowerWash Simulator", "1.0.0.0")]
+    [BepInPlugin(PriroTiaMod.MOD_GUID, PriroTiaMod.MOD_NAME, PriroTiaMod.MOD_VERSION)]
     public class PriroTiaPlugin : BasePlugin
     {
         internal new static ManualLogSource Logger { get; private set; }

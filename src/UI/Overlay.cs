@@ -641,7 +641,7 @@ namespace PriroTia.UI
 					float outer = Coverage(px, py, w, h, radius, 0f);
 					float inner = Coverage(px, py, w, h, radius, 1f);
 
-					if (px < 3)
+					if (px < ACCENT)
 					{
 						// The accent line: flat colour, no gradient.
 						pixels[py * w + px] = new Color(

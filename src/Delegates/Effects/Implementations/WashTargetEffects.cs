@@ -23,9 +23,9 @@ namespace PriroTia.Delegates.Effects.Implementations
     {
         public CleanRandomObject(PriroTiaMod mod, NetworkClient client) : base(mod, client) { }
         /// <summary>
-        /// Must equal the key passed to CoopRelay.ProvideHostAction below, which is 1.
+        /// Must equal the key passed to CoopRelay.ProvideHostAction below.
         /// </summary>
-        protected override byte RelayKind => 1;   // clean random object
+        protected override byte RelayKind => CoopRelay.KIND_CLEAN_RANDOM_OBJECT;
 
         /// <summary>
         /// Makes the same two calls as the host path, so local and relayed cleaning have the same
@@ -48,7 +48,7 @@ namespace PriroTia.Delegates.Effects.Implementations
         /// </summary>
         public static void RegisterHostAction()
         {
-            CoopRelay.ProvideHostAction(1, HostCleanRandomObject);
+            CoopRelay.ProvideHostAction(CoopRelay.KIND_CLEAN_RANDOM_OBJECT, HostCleanRandomObject);
         }
 
         private static byte HostCleanRandomObject(string viewer)
@@ -56,10 +56,10 @@ namespace PriroTia.Delegates.Effects.Implementations
             try
             {
                 var manager = Game.WashManager;
-                if (manager == null) return 2;   // no host game
+                if (manager == null) return CoopRelay.REASON_ERROR;   // no host game
 
                 var dirty = Game.DirtyWashTargets();
-                if (dirty.Count == 0) return 1;   // none available
+                if (dirty.Count == 0) return CoopRelay.REASON_NO_TARGETS;
 
                 // Next(Count) returns 0 to Count-1, so with 3 dirty targets index 0, 1 or 2 is
                 // picked.
@@ -67,13 +67,13 @@ namespace PriroTia.Delegates.Effects.Implementations
                 manager.SetWashTargetAsClean(target, true);
                 manager.FlashWashTarget(target);
                 Overlay.Show($"{viewer} used {EffectNames.Pretty("clean_random_object")} (co-op)", false);
-                return 0;   // ok
+                return CoopRelay.REASON_NONE;
             }
             catch (Exception e)
             {
                 PriroTiaMod.Instance.Logger.LogError($"Co-op clean_random_object failed on the host: {e}");
                 // Any exception during the host action reports the same status as having no game.
-                return 2;   // no host game
+                return CoopRelay.REASON_ERROR;   // no host game
             }
         }
     }
