@@ -43,7 +43,9 @@ namespace PriroTia
 
         /// <summary>Protocol v2+: "are you there?" - a host WITH this mod answers it,
         /// so the guest can tell whether the host has the mod (HostModState).</summary>
-        public const byte KIND_PING = 255;   // reason
+        public const byte KIND_PING = 255;
+
+        // reason
         public const byte REASON_NONE = 0;
         public const byte REASON_NO_TARGETS = 1;
         public const byte REASON_ERROR = 2;
@@ -52,7 +54,7 @@ namespace PriroTia
         /// <summary>How long a request waits for an answer before it is sent again.</summary>
         private const float RESEND_INTERVAL_SECONDS = 2.5f;
 
-        private static readonly Dictionary<uint, PendingRequest> s_replies = new();
+        private static readonly Dictionary<uint, PendingRequest> s_pending = new();
         private static uint s_nextToken = 1;
 
         private static bool s_registered;
@@ -121,8 +123,8 @@ namespace PriroTia
                 if (!Game.Alive(net) || !net.IsConnectedClient) return null;
 
                 var now = Time.realtimeSinceStartup;
-                foreach (var stale in s_replies.Where(p => now - p.Value.FirstSentAt > 60f).Select(p => p.Key).ToList())
-                    s_replies.Remove(stale);
+                foreach (var stale in s_pending.Where(p => now - p.Value.FirstSentAt > 60f).Select(p => p.Key).ToList())
+                    s_pending.Remove(stale);
 
                 var token = s_nextToken++;
                 var pending = new PendingRequest
@@ -134,7 +136,7 @@ namespace PriroTia
                 };
                 if (!SendRequestMessage(net, pending, token)) return null;
 
-                s_replies[token] = pending;
+                s_pending[token] = pending;
                 PriroTiaMod.Instance.Logger.LogInfo($"Co-op relay: sent kind {kind} as token {token}.");
                 return token;
             }
@@ -185,7 +187,7 @@ namespace PriroTia
         {
             try
             {
-                if (!s_replies.TryGetValue(token, out var pending)) return;
+                if (!s_pending.TryGetValue(token, out var pending)) return;
                 if (pending.Outcome != Outcome.Pending) return;
 
                 var now = Time.realtimeSinceStartup;
@@ -210,12 +212,12 @@ namespace PriroTia
         /// </summary>
         public static (Outcome outcome, float waitedSeconds)? Peek(uint token)
         {
-            if (!s_replies.TryGetValue(token, out var pending)) return null;
+            if (!s_pending.TryGetValue(token, out var pending)) return null;
             return (pending.Outcome, Time.realtimeSinceStartup - pending.FirstSentAt);
         }
 
         /// <summary>Abandons a pending request whose effect has stopped waiting for it.</summary>
-        public static void Forget(uint token) => s_replies.Remove(token);
+        public static void Forget(uint token) => s_pending.Remove(token);
 
         private static void OnRequest(ulong sender, Il2CppSystem.IO.Stream payload)
         {
@@ -318,12 +320,12 @@ namespace PriroTia
                 PriroTiaMod.Instance.Logger.LogInfo($"Co-op relay: reply from {sender} for token {token} - reason {reason}.");
                 NoteHostReplied(hostModVersion);
 
-                if (!s_replies.TryGetValue(token, out var pending)) return;
+                if (!s_pending.TryGetValue(token, out var pending)) return;
                 if (pending.Outcome != Outcome.Pending) return;
 
                 if (pending.Kind == KIND_PING)   // handshake answer, not an action
                 {
-                    s_replies.Remove(token);
+                    s_pending.Remove(token);
                     return;
                 }
                 pending.Outcome = reason switch
@@ -412,7 +414,7 @@ namespace PriroTia
             {
                 s_warnedVersionMismatch = true;
                 PriroTiaMod.Instance.Logger.LogWarning($"Co-op relay: host mod is v{HostVersion}, this machine has v{MOD_VERSION} - versions should match.");
-                PriroTia.UI.Overlay.Show($"Host mod v{HostVersion} ≠ yours", true);
+                UI.Overlay.Show($"Host mod v{HostVersion} ≠ yours", true);
             }
         }
 

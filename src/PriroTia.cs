@@ -42,13 +42,13 @@ namespace PriroTia
                 // registration throws, the catch below logs the error and no component is ever
                 // created.
                 UnhollowerRuntimeLib.ClassInjector.RegisterTypeInIl2Cpp<PriroTiaMod>();
-                GameObject objectHanlder = new GameObject("PriroTia");
+                GameObject modObject = new GameObject("PriroTia");
                 // HideAndDontSave together with DontDestroyOnLoad keeps the object out of the
                 // hierarchy and alive across scene changes, so Update keeps running for the whole
                 // session.
-                objectHanlder.hideFlags = HideFlags.HideAndDontSave;
-                GameObject.DontDestroyOnLoad(objectHanlder);
-                objectHanlder.AddComponent<PriroTiaMod>();
+                modObject.hideFlags = HideFlags.HideAndDontSave;
+                GameObject.DontDestroyOnLoad(modObject);
+                modObject.AddComponent<PriroTiaMod>();
 
                 Log.LogInfo($"{PriroTiaMod.MOD_NAME} loaded.");
             }

@@ -233,9 +233,9 @@ namespace PriroTia.Harmony
         private static float MeasureYaw(PlayerCameraController camera)
         {
             Vector3 direction;
-            var camera2 = camera.m_camera;
-            if (Game.Alive(camera2))
-                direction = camera2.transform.forward;
+            var unityCamera = camera.m_camera;
+            if (Game.Alive(unityCamera))
+                direction = unityCamera.transform.forward;
             else
                 direction = camera.TargetDirection;
 

@@ -366,9 +366,9 @@ namespace PriroTia.UI
 				Place(row.Text.rectTransform, left, top, width, ROW);
 
 				float life = Mathf.Clamp01((now - row.Born) / 0.15f);
-				float left2 = Mathf.Clamp01(row.Expires - now);
+				float fadeOut = Mathf.Clamp01(row.Expires - now);
 				row.Text.color = CcTheme.Fade(CcTheme.White200,
-					Mathf.Min(life, left2));
+					Mathf.Min(life, fadeOut));
 
 				top -= ROW;
 			}
@@ -649,8 +649,8 @@ namespace PriroTia.UI
 						continue;
 					}
 
-					var left = Color.Lerp(glowIn, glowOut, inner);
-					pixels[py * w + px] = new Color(left.r, left.g, left.b,
+					var glow = Color.Lerp(glowIn, glowOut, inner);
+					pixels[py * w + px] = new Color(glow.r, glow.g, glow.b,
 						outer * Mathf.Lerp(1f, 0.96f, inner));
 				}
 			}
