@@ -213,8 +213,8 @@ namespace PriroTia
             if (!Input.GetKeyDown(KeyCode.F8))
                 return;
 
-            bool hiddenNow = UI.Overlay.Toggle();
-            UI.Overlay.Show(hiddenNow ? "PriroTia overlay shown" : "PriroTia overlay hidden", bannerOnly: true);
+            bool shownNow = UI.Overlay.Toggle();
+            UI.Overlay.Show(shownNow ? "PriroTia overlay shown" : "PriroTia overlay hidden", bannerOnly: true);
         }
 
         private void HandleManualReconnectHotkey()
